@@ -120,7 +120,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                 {
                     hd.hairMesh = this.BuildRigidMesh(hd.hairSkin);
                     // Static mesh, so tangents are recalculated once.
-                    if (hd.hairMesh != null && HeadHunter2Behaviour.HairTuner.Tangents)
+                    if (hd.hairMesh != null && HairTuner.Tangents)
                     {
                         try { hd.hairMesh.RecalculateTangents(); } catch { }
                     }
@@ -150,7 +150,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                         if (hd.hairEdgeMat == null) hd.hairEdgeMat = this.MakeHairEdgeMaterial(hmat);
                         if (hd.hairEdgeMat != null) er.sharedMaterial = hd.hairEdgeMat;
                         // Start honoring the tuner's EdgePass switch.
-                        try { er.enabled = HeadHunter2Behaviour.HairTuner.EdgePass; } catch { }
+                        try { er.enabled = HairTuner.EdgePass; } catch { }
                         hd.hairEdgeR = er;
                     }
                 }

@@ -119,6 +119,7 @@ namespace UnityEngine
     /// <summary>Behaviours get Update, LateUpdate and OnGUI from the engine's frame step.</summary>
     public class MonoBehaviour : Behaviour
     {
+        internal bool Started;
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr ptr) { }
     }
@@ -227,9 +228,16 @@ namespace UnityEngine
             foreach (var b in Object.FindObjectsOfType<MonoBehaviour>())
             {
                 if (!b.enabled || b.Destroyed) continue;
-                var m = b.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-                m?.Invoke(b, null);
+                if (!b.Started) { b.Started = true; Invoke(b, "Start"); }
+                Invoke(b, method);
             }
+        }
+
+        private static void Invoke(MonoBehaviour b, string method)
+        {
+            var m = b.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            try { m?.Invoke(b, null); }
+            catch (System.Reflection.TargetInvocationException e) { Debug.LogWarning($"{b.GetType().Name}.{method}: {e.InnerException}"); }
         }
     }
 }

@@ -163,13 +163,13 @@ internal static class Host
         }
     }
 
-    /// <summary>The live uGUI texts with their screen rects (bottom-left origin), to find where to click.</summary>
+    /// <summary>The live uGUI texts with their centres in screen pixels (bottom-left origin): where to click.</summary>
     private static void PrintHud()
     {
         foreach (var t in UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>())
         {
             var r = t.rectTransform.CanvasRect;
-            Console.WriteLine($"  hud \"{t.text}\" x={r.x:F0} y={r.y:F0} w={r.width:F0} h={r.height:F0}");
+            Console.WriteLine($"  hud \"{t.text}\" at {r.x + r.width / 2:F0} {r.y + r.height / 2:F0}");
         }
     }
 }

@@ -57,6 +57,7 @@ internal static class Host
                 case "scene": PrintScene(); break;
                 case "hud": PrintHud(); break;
                 case "gui": foreach (var l in GUI.Drawn) Console.WriteLine("  gui " + l); break;
+                case "otherlog": BepInEx.Logging.Logger.CreateLogSource("OtherPlugin").LogWarning(string.Join(' ', a.Skip(1))); break;
                 case "quit": return 0;
                 default: Console.WriteLine("  unknown command " + a[0]); break;
             }

@@ -8,7 +8,6 @@ namespace HeadHunter2.Tests;
 // The HEADS drawer, the profile detector with the generator, and the diagnostic probes.
 public class DrawerProfileTests
 {
-    private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
     private const string OpenDrawer = "match 2000000001 10001001\nframes 130\nkey F7\nframes 2\n";
     private const string Face1 = "click 360 270\nframes 1\n", Face2 = "click 460 270\nframes 1\n", Apply = "click 1776 87\nframes 2\n", Wait = "sleep 1.5\nframes 70\n";
 
@@ -83,8 +82,8 @@ public class DrawerProfileTests
         File.WriteAllText(Path.Combine(req, "2000000006.err"), "unknown face donor\n");
         var output = g.Host("profile UID: 12345678\nframes 300\nprofile UID: 2000000006\nframes 300\nprofile UID 2000000007\nframes 4000");
         Assert.Equal(new[] { "2000000006.err", "2000000007.json" }, Directory.GetFiles(req).Select(Path.GetFileName).OrderBy(n => n));
-        Assert.Equal(1, Count(output, "uid=2000000006: generator errored earlier"));
-        Assert.Equal(1, Count(output, "uid 2000000007: generation request pending"));
+        Assert.Equal(1, Game.Count(output, "uid=2000000006: generator errored earlier"));
+        Assert.Equal(1, Game.Count(output, "uid 2000000007: generation request pending"));
         Assert.Contains("{\"uid\": 2000000007}", File.ReadAllText(Path.Combine(req, "2000000007.json")));
     }
 
@@ -105,7 +104,7 @@ public class DrawerProfileTests
     {
         using var g = new Game("[Logging]\nRosterLog = true\n");
         var output = g.Host("match 10001001 555555 10001002\nframes 600");
-        Assert.Equal(1, Count(output, "[hh2/roster] readable — 3 player(s), 2 with a head in the pack, 1 without"));
+        Assert.Equal(1, Game.Count(output, "[hh2/roster] readable — 3 player(s), 2 with a head in the pack, 1 without"));
         Assert.Contains("team=0 shirt= 1 PLAYER0          uid=10001001 GK  [head in pack]", output);
         Assert.Contains("team=1 shirt= 1 PLAYER1          uid=555555 GK  [no head]", output);
         Assert.Contains("team=0 shirt= 2 PLAYER2          uid=10001002  [head in pack]", output);

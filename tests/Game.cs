@@ -23,6 +23,7 @@ public sealed class Game : IDisposable
 
     public string CfgPath => Path.Combine(Dir, "BepInEx", "config", "com.ixrara.headhunter2.cfg");
     public string Heads(string name) => Path.Combine(Dir, "heads", name);
+    public static int Count(string text, string part) => System.Text.RegularExpressions.Regex.Matches(text, System.Text.RegularExpressions.Regex.Escape(part)).Count;
     public string Log => File.ReadAllText(Path.Combine(Dir, "BepInEx", "HeadHunter2.log"));
 
     private static string FindRepo()

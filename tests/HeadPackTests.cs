@@ -9,7 +9,6 @@ namespace HeadHunter2.Tests;
 // Head packs: loading, attaching in a match, the bake cache, reload and release.
 public class HeadPackTests
 {
-    private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
     private static string Line(string output, string start) => output.Split('\n').First(l => l.TrimStart().StartsWith(start));
 
     [Fact]
@@ -26,7 +25,7 @@ public class HeadPackTests
         Assert.Contains("pack 30000003: not loaded (needs 30000003.png", output);
         Assert.Contains("heads/notauid.skin: name is not a uid — skipped", output);
         Assert.Contains("    Head22_10001001", output);
-        Assert.Equal(1, Count(output, "    Head22_"));
+        Assert.Equal(1, Game.Count(output, "    Head22_"));
     }
 
     [Fact]
@@ -53,7 +52,7 @@ public class HeadPackTests
         Assert.Contains("queue=2450", hair);
         Assert.Contains("Head22_10001002", output);
         Assert.DoesNotContain("Head22_555555", output);
-        Assert.Equal(1, Count(output, "uid=555555: no pack"));
+        Assert.Equal(1, Game.Count(output, "uid=555555: no pack"));
     }
 
     [Fact]
@@ -83,9 +82,9 @@ public class HeadPackTests
         {
             foreach (var ext in new[] { ".skin", ".png" }) File.Copy(g.Heads("10001002" + ext), g.Heads("40000001" + ext));
         });
-        Assert.Equal(1, Count(output, "Shift+F8 reload"));
+        Assert.Equal(1, Game.Count(output, "Shift+F8 reload"));
         Assert.Contains("[hh2] Shift+F8 reload: 4 head(s), rescan armed", output);
-        Assert.Equal(2, Count(output, "spawn uid=10001001"));
+        Assert.Equal(2, Game.Count(output, "spawn uid=10001001"));
         Assert.Contains("    Head22_40000001", output);
     }
 

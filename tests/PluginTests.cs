@@ -8,7 +8,6 @@ namespace HeadHunter2.Tests;
 // The start (Plugin.Load), its settings and log, and the frame loop's switches.
 public class PluginTests
 {
-    private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
     [Fact]
     public void Settings_are_bound_with_defaults_and_a_users_value_is_kept()
@@ -64,7 +63,7 @@ public class PluginTests
     {
         using var g = new Game("[General]\nMaxHeadsPerMatch = 1\n");
         var output = g.Host("match 10001001 10001002 2000000001\nframes 300\nscene");
-        Assert.Equal(1, Count(output, "    Head22_"));
+        Assert.Equal(1, Game.Count(output, "    Head22_"));
     }
 
     [Fact]
@@ -72,7 +71,7 @@ public class PluginTests
     {
         using var g = new Game("[Logging]\nFpsLog = true\n");
         g.Host("frames 1300");
-        Assert.Equal(2, Count(g.Log, "[hh2/fps] 60.0 fps"));
+        Assert.Equal(2, Game.Count(g.Log, "[hh2/fps] 60.0 fps"));
         using var off = new Game();
         off.Host("frames 700");
         Assert.DoesNotContain("[hh2/fps]", off.Log);

@@ -11,6 +11,9 @@ namespace UnityEngine
     public class Object : Il2CppSystem.Object
     {
         internal bool Destroyed;
+        /// <summary>Every object not yet destroyed, as the engine keeps native objects until Destroy.</summary>
+        internal static readonly HashSet<Object> Alive = new HashSet<Object>();
+        public Object() { Alive.Add(this); }
         private string _name = "";
         public virtual string name { get => _name; set => _name = value; }
         public HideFlags hideFlags { get; set; }
@@ -26,6 +29,7 @@ namespace UnityEngine
         {
             if (o is null || o.Destroyed) return;
             o.Destroyed = true;
+            Alive.Remove(o);
             if (o is GameObject go)
             {
                 go.transform.SetParent(null, false);

@@ -56,6 +56,10 @@ internal static class Host
                 case "sleep": Thread.Sleep((int)(float.Parse(a[1]) * 1000)); break;
                 case "scene": PrintScene(); break;
                 case "hud": PrintHud(); break;
+                case "objects":
+                    var alive = UnityEngine.Object.Alive;
+                    Console.WriteLine($"  objects meshes={alive.OfType<Mesh>().Count()} materials={alive.OfType<Material>().Count()} textures={alive.OfType<Texture>().Count()}");
+                    break;
                 case "gui": foreach (var l in GUI.Drawn) Console.WriteLine("  gui " + l); break;
                 case "otherlog": BepInEx.Logging.Logger.CreateLogSource("OtherPlugin").LogWarning(string.Join(' ', a.Skip(1))); break;
                 case "quit": return 0;

@@ -177,9 +177,9 @@ namespace HeadHunter2 {
                 if (sh == null) sh = _urpLit;
                 if (sh == null) sh = Shader.Find("Unlit/Texture");
                 if (sh == null) return null;
-                mat = new Material(sh);
+                mat = new Material(sh); _pvOwned.Add(mat);
                 if (File.Exists(pngPath)) {
-                    var t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
+                    var t = new Texture2D(2, 2, TextureFormat.RGBA32, true); _pvOwned.Add(t);
                     ImageConversion.LoadImage(t, File.ReadAllBytes(pngPath));
                     if (mat.HasProperty("_BaseMap")) mat.SetTexture("_BaseMap", t);
                     if (mat.HasProperty("_MainTex")) mat.SetTexture("_MainTex", t);
@@ -202,6 +202,7 @@ namespace HeadHunter2 {
             if (mat == null || !File.Exists(binPath)) return;
             Mesh m = null; try { m = BuildRigidMesh(binPath); } catch { }
             if (m == null) return;
+            _pvOwned.Add(m);
             var go = new GameObject("HH2PreviewPart"); go.layer = PREVIEW_LAYER;
             go.transform.SetParent(_pvHead.transform, false);
             go.AddComponent<MeshFilter>().sharedMesh = m;
@@ -217,6 +218,7 @@ namespace HeadHunter2 {
                 if (key == _pvKey && _pvHead != null) { if (_pvCam != null) _pvCam.enabled = true; return; }
                 _pvKey = key;
                 if (_pvHead != null) { try { UnityEngine.Object.Destroy(_pvHead); } catch { } }
+                PreviewFreeParts();
                 _pvHead = new GameObject("HH2PreviewHead");
                 _pvHead.layer = PREVIEW_LAYER;
                 _pvHead.transform.SetParent(_pvRoot.transform, false);
@@ -328,11 +330,18 @@ namespace HeadHunter2 {
             } catch { }
         }
 
-        // Park the preview: camera off, head removed (RT can stay).
+        // The meshes, materials and textures built for the destroyed preview head.
+        private void PreviewFreeParts() {
+            foreach (var o in _pvOwned) { try { UnityEngine.Object.Destroy(o); } catch { } }
+            _pvOwned.Clear();
+        }
+
+        // Park the preview: camera off, head and its parts removed (RT can stay).
         public void PreviewHide() {
             try {
                 if (_pvCam != null) _pvCam.enabled = false;
                 if (_pvHead != null) { UnityEngine.Object.Destroy(_pvHead); _pvHead = null; }
+                PreviewFreeParts();
                 _pvKey = null;
             } catch { }
         }

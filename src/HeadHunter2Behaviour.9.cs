@@ -51,6 +51,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
     private static readonly Vector3 PREVIEW_POS = new Vector3(0f, -1000f, 0f);
     private string _pvKey;
     private GameObject _pvRoot, _pvHead;
+    private readonly List<UnityEngine.Object> _pvOwned = new List<UnityEngine.Object>();
     private RenderTexture _pvRt;
     private Camera _pvCam;
     private float _pvYaw;

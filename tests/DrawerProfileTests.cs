@@ -51,6 +51,17 @@ public class DrawerProfileTests
     }
 
     [Fact]
+    public void Preview_rebuilds_and_closing_the_drawer_free_the_meshes_materials_and_textures_of_the_old_head()
+    {
+        using var g = new Game();
+        var output = g.Host(OpenDrawer + "objects\n" + Face1 + Face2 + "objects\nkey F7\nframes 1\nkey F7\nframes 2\nobjects");
+        var counts = Regex.Matches(output, "  objects .*").Select(m => m.Value).ToArray();
+        Assert.Equal(3, counts.Length);
+        Assert.Equal(counts[0], counts[1]);
+        Assert.Equal(counts[0], counts[2]);
+    }
+
+    [Fact]
     public void A_face_pack_head_is_shown_read_only()
     {
         using var g = new Game();

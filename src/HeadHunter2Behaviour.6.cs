@@ -18,14 +18,14 @@ namespace HeadHunter2 {
 
         // Load the custom eye asset once (_eye.bin + optional _eye.png).
         private bool EnsureEyeAsset(SkinnedMeshRenderer face) {
-            if (_eyeMesh != null) return true;
+            if (_eyeMesh != null && _eyeMat != null) return true;
             try {
                 // "heads2" first, falling back to the shared "heads" folder
                 var dir = Path.Combine(Paths.GameRootPath, "heads2");
                 var bin = Path.Combine(dir, "_eye.bin");
                 if (!File.Exists(bin)) { dir = Path.Combine(Paths.GameRootPath, "heads"); bin = Path.Combine(dir, "_eye.bin"); }
                 if (!File.Exists(bin)) return false;
-                _eyeMesh = BuildRigidMesh(bin);
+                if (_eyeMesh == null) _eyeMesh = BuildRigidMesh(bin);
                 if (_eyeMesh == null) return false;
                 _eyeMat = BaseHeadMaterial(face); if (_eyeMat == null) return false;
                 var png = Path.Combine(dir, "_eye.png");

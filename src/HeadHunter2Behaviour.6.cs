@@ -73,10 +73,11 @@ namespace HeadHunter2 {
             try {
                 if (hd.arr == null) {
                     var src = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-                    if (!ImageConversion.LoadImage(src, File.ReadAllBytes(hd.png))) return;
+                    if (!ImageConversion.LoadImage(src, File.ReadAllBytes(hd.png))) { UnityEngine.Object.Destroy(src); return; }
                     src.Apply(true, false);
                     var ta = new Texture2DArray(src.width, src.height, 1, TextureFormat.RGBA32, true, false);
                     Graphics.CopyTexture(src, 0, ta, 0);
+                    UnityEngine.Object.Destroy(src);
                     ta.Apply(false, true);
                     ta.wrapMode = TextureWrapMode.Repeat;
                     hd.arr = ta;

@@ -214,7 +214,7 @@ internal static class HairTuner
         {
             GUI.color = Color.white;
             EnsureStyles();
-            float h = _collapsed ? CH : 388f;
+            float h = _collapsed ? CH : 612f + (_err.Length > 0 ? ROW : 0f);
             float x = 8f, y = 34f;
             if (!_loggedScreen) { _loggedScreen = true; try { Debug.Log($"[hh2/hairtuner] visible, Screen {Screen.width}x{Screen.height}"); } catch { } }
             Fill(new Rect(x, y, W, h), _panel);

@@ -228,6 +228,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                 bind[k] = m;
             }
             var mesh = new UnityEngine.Mesh {
+                indexFormat = v > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
                 vertices = vr, normals = vn, uv = uv, triangles = tris, boneWeights = bw };
             mesh.RecalculateBounds();
             return mesh;

@@ -131,7 +131,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
             }
             var tris = new Il2CppStructArray<int>(ic);
             for (int i = 0; i < ic; i++) tris[i] = BitConverter.ToInt32(bytes, ibase + i * 4);
-            var m = new Mesh { vertices = verts, normals = norms, uv = uvs, triangles = tris };
+            var m = new Mesh { indexFormat = vc > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16, vertices = verts, normals = norms, uv = uvs, triangles = tris };
             m.RecalculateBounds();
             return m;
         } catch (Exception e) { Plugin.Log.LogWarning($"[hh2] BuildRigidMesh {path}: {e.GetType().Name} {e.Message}"); return null; }

@@ -23,6 +23,7 @@ namespace UnityEngine
         public Il2CppStructArray<int> triangles { get => _tri.ToArray(); set => _tri = value.ToArray(); }
         public Il2CppStructArray<BoneWeight> boneWeights { get => _bw.ToArray(); set => _bw = value.ToArray(); }
         public Il2CppStructArray<Matrix4x4> bindposes { get => _bind.ToArray(); set => _bind = value.ToArray(); }
+        public Rendering.IndexFormat indexFormat { get; set; }
         public int vertexCount => _v.Length;
         public int blendShapeCount => 0;
         public Bounds bounds { get; private set; }
@@ -296,4 +297,9 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public int cullingMask { get; set; } = -1;
     }
+}
+
+namespace UnityEngine.Rendering
+{
+    public enum IndexFormat { UInt16, UInt32 }
 }

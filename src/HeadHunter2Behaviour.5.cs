@@ -104,8 +104,9 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                     if (hd.fmEyeOff != Vector3.zero || hd.fmEyeScale != 1f)
                         try {
                             var et = rr.transform;
-                            et.localPosition += hd.fmEyeOff;
-                            if (hd.fmEyeScale != 1f) et.localScale *= hd.fmEyeScale;
+                            if (!_fmEyeBase.TryGetValue(et, out var b)) _fmEyeBase[et] = b = (et.localPosition, et.localScale);
+                            et.localPosition = b.pos + hd.fmEyeOff;
+                            if (hd.fmEyeScale != 1f) et.localScale = b.scale * hd.fmEyeScale;
                         } catch { }
                 }
             }

@@ -48,6 +48,8 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
     private Mesh _eyeMesh;
     private Material _eyeMat, _urpLitKeeper;
     private Texture2D _eyeTex;
+    /// <summary>The kept FM eyes' own local position and scale, before a head's eye offset/scale moved them.</summary>
+    private readonly Dictionary<Transform, (Vector3 pos, Vector3 scale)> _fmEyeBase = new Dictionary<Transform, (Vector3 pos, Vector3 scale)>();
     private Shader _urpLit;
 
     private void Start() => LoadHeads();

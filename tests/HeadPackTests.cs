@@ -78,6 +78,7 @@ public class HeadPackTests
     public void Shift_F8_reloads_the_packs_and_attaches_a_newly_added_one()
     {
         using var g = new Game();
+        File.AppendAllText(g.Heads("10001001.cfg2"), "eye_fm_off = 0,0.01,0\n");
         var output = g.Host("match 10001001 40000001\nframes 300\n~\nkey F8\nkey F8 shift\nframes 300\nscene", () =>
         {
             foreach (var ext in new[] { ".skin", ".png" }) File.Copy(g.Heads("10001002" + ext), g.Heads("40000001" + ext));
@@ -86,6 +87,7 @@ public class HeadPackTests
         Assert.Contains("[hh2] Shift+F8 reload: 4 head(s), rescan armed", output);
         Assert.Equal(2, Game.Count(output, "spawn uid=10001001"));
         Assert.Contains("    Head22_40000001", output);
+        Assert.Contains("eye_L enabled=True hidden=False at=(0.00, 0.01, 0.00)", output);
     }
 
     [Fact]

@@ -35,7 +35,7 @@ namespace UnityEngine
                 go.transform.SetParent(null, false);
                 GameObject.Live.Remove(go);
                 foreach (Transform c in go.transform.Children.ToArray()) Destroy(c.gameObject);
-                foreach (var c in go.Components) c.Destroyed = true;
+                foreach (var c in go.Components) { c.Destroyed = true; Alive.Remove(c); }
             }
             else if (o is Component c && !(o is Transform)) c.gameObject.Components.Remove(c);
         }

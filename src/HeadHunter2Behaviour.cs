@@ -2,415 +2,321 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using BepInEx;
+using FM.Match;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace HeadHunter2;
 
+// The frame loop, the pack registry and the attach step.
 public partial class HeadHunter2Behaviour : MonoBehaviour
 {
-    private void DrawerPollRegen()
+    /// <summary>One pack head and its live state in the match.</summary>
+    public class Head
     {
-        try
-        {
-            if (_drawerWaitUid <= 0) return;
-            if ((_tick % 30) != 0) return;
-            long uid = _drawerWaitUid;
-            string skin = Path.Combine(BepInEx.Paths.GameRootPath, "heads", uid + ".skin");
-            string err = Path.Combine(BepInEx.Paths.GameRootPath, "hh2_requests", uid + ".err");
+        public long uid;
+        public string png, skinPath, cfgPath, hairSkin, hairPng, hairNrmPng, hairSrmPng, hairSrmSpecPng, hairDetPng, faceNrmPng, faceSrmPng, skullSkin;
+        public Mesh mesh, hairMesh, skullMesh;
+        public Material mat, hairMat, hairEdgeMat;
+        public Renderer hairEdgeR;
+        public GameObject go;
+        public SkinnedMeshRenderer smr, srcFace;
+        public PlayerVisuals3D srcPv;
+        public Transform[] bones;
+        public Texture2DArray arr;
+        public readonly List<GameObject> childGos = new List<GameObject>();
+        public readonly List<Texture2D> ownedTextures = new List<Texture2D>();
+        public readonly List<Material> injected = new List<Material>();
+        public readonly List<Renderer> hiddenR = new List<Renderer>();
+        public bool skinned, boneBound, hasEyes, fmEyes, hairGlossBound, hairDetBound;
+        public Vector3 eyeL, eyeR, fmEyeOff;
+        public float eyeS = 1f, fmEyeScale = 1f;
+        public Color hairColor = Color.white;
+        public float hairEmis = 0.5f, hairSmooth = 0.3f, hairTile = 5f;
+    }
 
-            // A .err file means the watcher refused this request.
-            if (File.Exists(err))
+    internal enum Attach { NoPack, Active, Off, Capped, Failed, Spawned }
+
+    private const float SquadParkedTeardownSeconds = 20f;
+    /// <summary>Indices into the game face's bones of the chain: chest, neck, upper neck, head.</summary>
+    internal static readonly int[] CHAIN = { 1, 2, 3, 4 };
+
+    private int _tick, _settleScansLeft, _emptyStableScans, _spawnBacklog, _lastVisualCount, _bakeDone, _fpsFrames;
+    private float _nextScanAt, _nextSettleAt, _lastAnyVisibleAt, _fpsSince;
+    private bool _matWarnedThisMatch, _appearanceDumped, _bonesDumped, _sceneHarvestDone, _chainWindowWarned;
+    private List<(string, int, bool, bool)> _bakeQueue;
+    private Mesh _eyeMesh;
+    private Material _eyeMat, _urpLitKeeper;
+    private Texture2D _eyeTex;
+    /// <summary>The kept FM eyes' own local position and scale, before a head's eye offset/scale moved them.</summary>
+    private readonly Dictionary<Transform, (Vector3 pos, Vector3 scale)> _fmEyeBase = new Dictionary<Transform, (Vector3 pos, Vector3 scale)>();
+    private Shader _urpLit;
+
+    private void Start() => LoadHeads();
+
+    private void Update()
+    {
+        _tick++;
+        float now = Time.unscaledTime;
+        if ((Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift)) && Input.GetKeyDown(KeyCode.F8)) ReloadAll();
+        if (Input.GetKeyDown(KeyCode.F7)) ToggleDrawer();
+        if (Input.GetKeyDown(KeyCode.F9)) DumpUiText();
+
+        if (now >= _nextScanAt)
+        {
+            _nextScanAt = now + 2f;
+            int before = _lastVisualCount;
+            if (!ScanAndActivate()) _lastVisualCount = 0;
+            else if (before == 0) { _settleScansLeft = 2; _nextSettleAt = now + SettleIntervalSeconds; }
+        }
+        else if (_settleScansLeft > 0 && now >= _nextSettleAt)
+        {
+            _settleScansLeft--;
+            _nextSettleAt = now + SettleIntervalSeconds;
+            ScanAndActivate();
+        }
+        if (_active.Count > 0) MaintainActives();
+        else if (_lastVisualCount == 0) IdleBakeTick();
+
+        ProfileTick();
+        if (Plugin.RosterLog.Value) RosterProbeTick();
+        DrawerRender();
+        if (Plugin.Drawer.Value)
+        {
+            DrawerPollRegen();
+            if (Input.GetMouseButtonDown(0)) DrawerHandleClick(Input.mousePosition);
+        }
+
+        _fpsFrames++;
+        if (now - _fpsSince >= 10f)
+        {
+            if (Plugin.FpsLog.Value) Plugin.Log.LogMessage($"[hh2/fps] {_fpsFrames / (now - _fpsSince):F1} fps, {_active.Count} head(s) live");
+            _fpsFrames = 0; _fpsSince = now;
+        }
+    }
+
+    // After the animator has posed the rig.
+    private void LateUpdate()
+    {
+        for (int i = 0; i < _active.Count; i++)
+            if (_active[i].skinned && !_active[i].boneBound) DriveChain(_active[i]);
+    }
+
+    private void OnGUI() => HairTuner.Draw(_active, ReloadAll);
+
+    /// <summary>The game substituted a player: re-scan once the new rig has settled.</summary>
+    internal void OnPlayerSubstituted(PlayerVisuals3D pv)
+    {
+        long uid = 0;
+        try { uid = pv.m_characterSetup.uniqueID; } catch { }
+        _settleScansLeft = 2;
+        _nextSettleAt = Time.unscaledTime + SettleIntervalSeconds;
+        Plugin.Log.LogInfo($"[hh2] substitution uid={uid} — settle re-scans armed");
+    }
+
+    private void LoadHeads()
+    {
+        string dir = Path.Combine(Paths.GameRootPath, "heads");
+        if (!Directory.Exists(dir)) { Plugin.Log.LogWarning("[hh2] no heads folder at " + dir); return; }
+        int skipped = 0;
+        foreach (var skin in Directory.GetFiles(dir, "*.skin"))
+        {
+            string name = Path.GetFileNameWithoutExtension(skin);
+            if (name.EndsWith("_hair") || name.EndsWith("_skull")) continue;
+            if (!long.TryParse(name, NumberStyles.None, CultureInfo.InvariantCulture, out long uid) || uid <= 0)
             {
-                Plugin.Log.LogWarning($"[hh2/drawer] uid={uid}: regen FAILED — see watcher log / {err}");
-                _drawerWaitUid = -1L; _phase = 4; _hudDirty = true; return;
+                Plugin.Log.LogWarning($"[hh2] heads/{name}.skin: name is not a uid — skipped");
+                skipped++;
             }
-
-            if (!File.Exists(skin)) return;
-            if (File.GetLastWriteTimeUtc(skin) <= _drawerReqStamp) return; // stale from a prior send
-            _drawerWaitUid = -1L;
-            ReloadHead(uid);
-            LoadDrawerOptions(uid);
-            _pvKey = null;
-            _phase = 3; _appliedAt = Time.unscaledTime; _hudDirty = true;
-        }
-        catch (Exception e) { Plugin.Log.LogWarning("[hh2/drawer] poll: " + e.GetType().Name + " " + e.Message); }
-    }
-
-    /// <summary>Re-register a head whose files were replaced by the watcher's
-    /// regeneration, then force a fresh settle scan.</summary>
-    private void ReloadHead(long uid)
-    {
-        try
-        {
-            // Tear down the old instances first, then free what we tracked for it.
-            for (int i = _active.Count - 1; i >= 0; i--)
-                if (_active[i].uid == uid) { TeardownHead(_active[i]); _active.RemoveAt(i); }
-            if (_registry.TryGetValue(uid, out var old))
+            else if (!TryAdoptGeneratedHead(uid))
             {
-                try { if (old.mesh != null) Destroy(old.mesh); } catch { }
-                try { if (old.hairMesh != null) Destroy(old.hairMesh); } catch { }
-                try { if (old.skullMesh != null) Destroy(old.skullMesh); } catch { }
-                _registry.Remove(uid);
+                Plugin.Log.LogWarning($"[hh2] pack {uid}: not loaded (needs {uid}.png and a valid {uid}.skin) — skipped");
+                skipped++;
             }
-            string dir = Path.Combine(BepInEx.Paths.GameRootPath, "heads");
-            string hn2 = Path.Combine(dir, uid + "_hair2_nrm.png");
-            string hs2 = Path.Combine(dir, uid + "_hair2_srm.png");
-            string hsp2 = Path.Combine(dir, uid + "_hair2_srm_spec.png");
-            RegisterHead(uid,
-                Path.Combine(dir, uid + ".png"),
-                Path.Combine(dir, uid + ".skin"),
-                Path.Combine(dir, uid + ".cfg2"),
-                Path.Combine(dir, uid + "_hair.skin"),
-                Path.Combine(dir, uid + "_hair2.png"),
-                File.Exists(hn2) ? hn2 : Path.Combine(dir, uid + "_hair_nrm.png"),
-                File.Exists(hs2) ? hs2 : Path.Combine(dir, uid + "_hair_srm.png"),
-                File.Exists(hsp2) ? hsp2 : Path.Combine(dir, uid + "_hair_srm_spec.png"),
-                null);
-            _settleScansLeft = 2; _nextSettleAt = 0f;
-            Plugin.Log.LogInfo($"[hh2/drawer] uid={uid}: reloaded — respawning");
-            if (Plugin.PortraitExport != null && Plugin.PortraitExport.Value) PortraitExport(uid, 256);
         }
-        catch (Exception e) { Plugin.Log.LogWarning("[hh2/drawer] reload: " + e.GetType().Name + " " + e.Message); }
+        Plugin.Log.LogInfo($"[hh2] {_registry.Count} head(s) registered from {dir}" + (skipped > 0 ? $", {skipped} skipped" : ""));
     }
 
-    // ── drawer: edit session ───────────────────────────────────────────
-    private void DrawerMarkDirty()
-    {
-        int d = DirtyCount();
-        if (_phase == 0 || _phase == 1 || _phase == 3 || _phase == 4) _phase = d > 0 ? 1 : 0;
-        _hudDirty = true;
-    }
+    private static string Existing(string path) => path != null && File.Exists(path) ? path : null;
 
-    private int DirtyCount()
+    private void RegisterHead(long uid, string png, string skin, string cfg2, string hairSkin, string hairPng,
+        string hairNrm, string hairSrm, string hairSrmSpec, string hairDet)
     {
-        int d = 0;
-        if (_ixFace != _bxFace) d++;
-        if (_ixHair != _bxHair) d++;
-        if (_ixColor != _bxColor) d++;
-        if (_ixSkin != _bxSkin) d++;
-        if (_ixBeard != _bxBeard) d++;
-        if (_ixEye != _bxEye) d++;
-        return d;
-    }
-
-    /// <summary>One request payload for the head being edited, with no-change defaults
-    /// for empty option lists. `refresh` is always true.</summary>
-    private string BuildApplyPayload()
-    {
-        long face = _optFaces.Count > 0 ? _optFaces[_ixFace] : -1L;
-        long hair = _optHairs.Count > 0 ? _optHairs[_ixHair] : -1L;
-        int skin = _optSkins.Count > 0 ? _optSkins[_ixSkin] : 10;
-        Color c = _optColors.Count > 0 ? _optColors[_ixColor] : Color.white;
-        string eye = _optEyes.Count > 0 ? _optEyes[_ixEye] : "";
-        string beard = _optBeards.Count > 0 ? _optBeards[_ixBeard] : "";
-        return "\"face\": " + face.ToString(CultureInfo.InvariantCulture)
-             + ", \"hair_donor\": " + hair.ToString(CultureInfo.InvariantCulture)
-             + ", \"skin\": " + skin.ToString(CultureInfo.InvariantCulture)
-             + ", \"beard\": \"" + beard + "\", \"eye\": \"" + eye + "\""
-             + ", \"hairR\": " + c.r.ToString("0.###", CultureInfo.InvariantCulture)
-             + ", \"hairG\": " + c.g.ToString("0.###", CultureInfo.InvariantCulture)
-             + ", \"hairB\": " + c.b.ToString("0.###", CultureInfo.InvariantCulture)
-             + ", \"hairA\": 1, \"refresh\": true";
-    }
-
-    // ────────────────────────────────────────────────────────────────
-    //  HUD construction + input (uGUI)
-    // ────────────────────────────────────────────────────────────────
-
-    private Image HudImage(Transform parent, Color c)
-    {
-        var go = new GameObject("img"); go.transform.SetParent(parent, false);
-        var img = go.AddComponent<Image>(); img.color = c; return img;
-    }
-    private Text HudText(Transform parent, string s, int size, TextAnchor anchor, bool bold, Color c)
-    {
-        var go = new GameObject("txt"); go.transform.SetParent(parent, false);
-        var t = go.AddComponent<Text>();
-        t.font = _hudFont; t.fontSize = size; t.color = c; t.alignment = anchor;
-        t.fontStyle = bold ? FontStyle.Bold : FontStyle.Normal;
-        t.horizontalOverflow = HorizontalWrapMode.Overflow; t.verticalOverflow = VerticalWrapMode.Overflow;
-        t.text = s; return t;
-    }
-    private static void HudPlace(RectTransform rt, float x, float y, float w, float h)
-    {
-        rt.anchorMin = rt.anchorMax = new Vector2(0f, 1f); rt.pivot = new Vector2(0f, 1f);
-        rt.anchoredPosition = new Vector2(x, -y); rt.sizeDelta = new Vector2(w, h);
-    }
-    private void HudClick(RectTransform rt, Action act) { _hudClicks.Add((rt, act)); }
-
-    /// <summary>Builds the HUD canvas: a closed chip at the bottom-right and a hidden
-    /// tray along the bottom edge.</summary>
-    private void DrawerBuildHud()
-    {
-        _hudBuilt = true;
-        try
+        if (!File.Exists(png)) { Plugin.Log.LogWarning($"[hh2] pack {uid}: {png} missing"); return; }
+        var mesh = BuildChainMesh(skin, out var bind);
+        if (mesh == null) return;
+        mesh.bindposes = bind;
+        string dir = Path.GetDirectoryName(png);
+        var hd = new Head
         {
-            _hudFont = Font.CreateDynamicFontFromOSFont("Arial", 14);
-            if (_hudFont == null) _hudFont = Resources.GetBuiltinResource<Font>("Arial.ttf");
+            uid = uid, png = png, skinPath = skin, mesh = mesh, cfgPath = Existing(cfg2),
+            hairSkin = Existing(hairSkin), hairPng = Existing(hairPng), hairNrmPng = Existing(hairNrm),
+            hairSrmPng = Existing(hairSrm), hairSrmSpecPng = Existing(hairSrmSpec), hairDetPng = Existing(hairDet),
+            faceNrmPng = Existing(Path.Combine(dir, uid + "_nrm.png")), faceSrmPng = Existing(Path.Combine(dir, uid + "_srm.png")),
+            skullSkin = Existing(Path.Combine(dir, uid + "_skull.skin")),
+        };
+        if (hd.cfgPath != null) ReadHeadCfg(hd);
+        _registry[uid] = hd;
+    }
 
-            _hudRoot = new GameObject("HH2_DrawerHUD");
-            DontDestroyOnLoad(_hudRoot);
-            var canvas = _hudRoot.AddComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = 32762;
-            var scaler = _hudRoot.AddComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920, 1080);
-            scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
-            scaler.matchWidthOrHeight = 0.5f;
-
-            // ── closed chip ──
-            _chipBg = HudImage(_hudRoot.transform, TokHeader);
-            _chipRt = _chipBg.rectTransform;
-            _chipRt.anchorMin = _chipRt.anchorMax = new Vector2(1f, 0f);
-            _chipRt.pivot = new Vector2(1f, 0f); _chipRt.anchoredPosition = new Vector2(-16f, 16f);
-            _chipRt.sizeDelta = new Vector2(140f, 30f);
-            _chipDot = HudImage(_chipBg.transform, TokAccent);
-            HudPlace(_chipDot.rectTransform, 12f, 11f, 8f, 8f);
-            _chipLabel = HudText(_chipBg.transform, "HEADS ▲", 12, TextAnchor.MiddleLeft, true, TokText2);
-            HudPlace(_chipLabel.rectTransform, 30f, 0f, 100f, 30f);
-            HudClick(_chipRt, ToggleDrawer);
-
-            // ── open tray ──
-            var trayPlate = HudImage(_hudRoot.transform, TokBgWindow);
-            var trayPlateRt = trayPlate.rectTransform;
-            trayPlateRt.anchorMin = new Vector2(0f, 0f); trayPlateRt.anchorMax = new Vector2(1f, 0f);
-            trayPlateRt.pivot = new Vector2(0.5f, 0f); trayPlateRt.anchoredPosition = new Vector2(0f, TrayY);
-            trayPlateRt.sizeDelta = new Vector2(-48f, TrayH);
-            _hudTray = trayPlate.gameObject;
-            _trayRt = trayPlateRt;
-            _hudTray.SetActive(false);
-            Plugin.Log.LogInfo("[hh2/drawer] uGUI HUD built (canvas sortingOrder 32762)");
-        }
-        catch (Exception e)
+    // The eye_* and hair_* keys of the .cfg2; ApplyMatCfg puts the others on the materials.
+    private static void ReadHeadCfg(Head hd)
+    {
+        foreach (var line in File.ReadAllLines(hd.cfgPath))
         {
-            _hudFailed = true;
-            Plugin.Log.LogWarning("[hh2/drawer] HUD build failed: " + e.GetType().Name + " " + e.Message);
+            int eq = line.IndexOf('=');
+            if (eq <= 0 || line.TrimStart().StartsWith("#")) continue;
+            string key = line.Substring(0, eq).Trim();
+            string[] p = line.Substring(eq + 1).Split(',');
+            var f = new float[p.Length];
+            bool ok = true;
+            for (int i = 0; i < p.Length; i++) ok &= Parse.F(p[i].Trim(), out f[i]);
+            if (!ok) continue;
+            var v3 = p.Length >= 3 ? new Vector3(f[0], f[1], f[2]) : Vector3.zero;
+            switch (key)
+            {
+                case "eye_l": hd.eyeL = v3; hd.hasEyes = p.Length >= 3; break;
+                case "eye_r": hd.eyeR = v3; break;
+                case "eye_s": hd.eyeS = f[0]; break;
+                case "eye_fm_off": hd.fmEyeOff = v3; hd.fmEyes = true; break;
+                case "eye_fm_scale": hd.fmEyeScale = f[0]; hd.fmEyes = true; break;
+                case "hair_color": if (p.Length >= 3) hd.hairColor = new Color(f[0], f[1], f[2], p.Length > 3 ? f[3] : 1f); break;
+                case "hair_emis": hd.hairEmis = f[0]; break;
+                case "hair_smooth": hd.hairSmooth = f[0]; break;
+                case "hair_tile": hd.hairTile = f[0]; break;
+            }
         }
     }
 
-    /// <summary>Tears down the tray content (not the chip) and rebuilds it for the
-    /// current layout.</summary>
-    private void DrawerRebuildTray()
+    private Attach TryAttachOne(long uid, PlayerVisuals3D pv, SkinnedMeshRenderer face)
     {
-        try
+        if (!_registry.TryGetValue(uid, out var hd))
         {
-            var t = _hudTray.transform;
-            for (int i = t.childCount - 1; i >= 0; i--) Destroy(t.GetChild(i).gameObject);
-            _hudClicks.RemoveAll(c => c.Item1 != _chipRt); // drop the tray's, keep the chip's
-            float W = 0f;
-            try { var r = _hudTray.GetComponent<RectTransform>().rect; W = r.width; } catch { }
-            if (W < 100f) W = 1872f;
-            bool busy = _phase == 2;
-            string layout = DrawerLayoutName();
-            if (layout == "rail") BuildRail(t, busy);
-            else if (layout == "card") BuildCard(t, busy);
-            else if (layout == "full") BuildFull(t, busy);
-            else BuildTrayBody(t, W, busy);
-            Plugin.Log.LogInfo($"[hh2/drawer] tray rebuilt ({layout}): {t.childCount} children, uid={_drawerUid}");
+            if (_missingLogged.Add(uid)) Plugin.Log.LogInfo($"[hh2] uid={uid}: no pack — FM head kept");
+            return Attach.NoPack;
         }
-        catch (Exception e)
+        if (_active.Contains(hd)) return Attach.Active;
+        if (!Plugin.Enabled.Value) return Attach.Off;
+        if (_active.Count >= Plugin.MaxHeadsPerMatch.Value) return Attach.Capped;
+        SpawnChain(hd, pv, face);
+        if (!hd.skinned && hd.mat == null && hd.mesh != null)
         {
-            Plugin.Log.LogWarning("[hh2/drawer] tray rebuild FAILED: " + e.GetType().Name + " " + e.Message);
+            // no lit material for a pack head: put the pack texture on the game's own face instead
+            Inject(hd, face);
+            if (hd.injected.Count > 0) { hd.srcFace = face; hd.srcPv = pv; _active.Add(hd); return Attach.Spawned; }
+        }
+        if (!hd.skinned)
+        {
+            if (_failLogged.Add(uid)) Plugin.Log.LogWarning($"[hh2] uid={uid}: head could not be attached — FM head kept");
+            return Attach.Failed;
+        }
+        _active.Add(hd);
+        return Attach.Spawned;
+    }
+
+    private static SkinnedMeshRenderer FindFaceSmr(PlayerVisuals3D pv)
+    {
+        foreach (var smr in pv.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            if (smr != null && smr.gameObject.name.ToLower().Contains("face_male")) return smr;
+        return null;
+    }
+
+    private void DumpAppearance(PlayerVisuals3D[] pvs)
+    {
+        foreach (var pv in pvs)
+        {
+            try
+            {
+                var s = pv.m_characterSetup;
+                Plugin.Log.LogInfo($"[hh2/appearance] uid={s.uniqueID} eth={s.ethnicity} skin={s.skinTone} hair={s.hairColour}");
+            }
+            catch { }
         }
     }
 
-    // ── TRAY layout: a horizontal action bar ──
-    private void BuildTrayBody(Transform pt, float W, bool busy)
+    /// <summary>A fresh URP Lit material; the shader is found once (or taken from a scene material)
+    /// and kept alive by a keeper material.</summary>
+    private Material BaseHeadMaterial(SkinnedMeshRenderer face)
     {
-        // Identity strip: target label, match navigation and layout picker.
-        var stripBg = HudImage(pt, TokPanel);
-        HudPlace(stripBg.rectTransform, 0f, 0f, TrayH, TrayH);
-        var targets = DrawerTargets();
-        bool none = targets.Count == 0;
-        string who = none ? (_drawerUid > 0 ? "LOCKED ON PROFILE" : "OPEN A NEWGEN'S PROFILE")
-            : $"MATCH [{_drawerTargetIx + 1}/{targets.Count}]";
-        _targetLabel = HudText(stripBg.transform, who, 11, TextAnchor.MiddleLeft, false, none ? TokPurple : TokText2);
-        HudPlace(_targetLabel.rectTransform, 12f, 4f, 200f, 22f);
-        HudPlace(HudText(stripBg.transform, _drawerUid > 0 ? "uid " + _drawerUid : "", 10, TextAnchor.MiddleRight, false, TokFaint).rectTransform, 170f, 4f, MaxPlausibleLoadSeconds, 22f);
-        if (!none && !busy)
+        const string lit = "Universal Render Pipeline/Lit";
+        if (_urpLit == null) _urpLit = Shader.Find(lit);
+        if (_urpLit == null && !_sceneHarvestDone)
         {
-            var prev = HudImage(stripBg.transform, TokInertBtn);
-            HudPlace(prev.rectTransform, 12f, 30f, 26f, 22f); HudText(prev.transform, "<", 12, TextAnchor.MiddleCenter, true, TokText2);
-            HudClick(prev.rectTransform, () => { _drawerTargetIx--; DrawerRetarget(); });
-            var next = HudImage(stripBg.transform, TokInertBtn);
-            HudPlace(next.rectTransform, 44f, 30f, 26f, 22f); HudText(next.transform, ">", 12, TextAnchor.MiddleCenter, true, TokText2);
-            HudClick(next.rectTransform, () => { _drawerTargetIx++; DrawerRetarget(); });
+            _sceneHarvestDone = true;
+            foreach (var r in FindObjectsOfType<Renderer>(true))
+                if (r.sharedMaterial != null && r.sharedMaterial.shader != null && r.sharedMaterial.shader.name == lit) { _urpLit = r.sharedMaterial.shader; break; }
         }
-        BuildLayoutPicker(stripBg.transform, none ? 12f : 80f, 30f, TrayY, 22f, 9, true);
-        if (_drawerReadOnly)
+        if (_urpLit == null)
         {
-            HudPlace(HudText(pt, "FACEPACK HEAD — NOT EDITABLE", 11, TextAnchor.MiddleLeft, false, TokMuted).rectTransform, 12f, ProfileRequestTimeoutSeconds, 400f, 22f);
-            return;
+            if (!_matWarnedThisMatch) Plugin.Log.LogWarning("[hh2] no URP Lit shader found — pack heads cannot get a material");
+            _matWarnedThisMatch = true;
+            return null;
         }
+        if (_urpLitKeeper == null) _urpLitKeeper = new Material(_urpLit);
+        return new Material(_urpLit) { name = "HH2Head" };
+    }
 
-        // Preview: a dark well holding the head's render texture.
-        var well = HudImage(stripBg.transform, Hex("#120F1C"));
-        HudPlace(well.rectTransform, 8f, 56f, 284f, 212f);
-        var pgo = new GameObject("pv"); pgo.transform.SetParent(well.transform, false);
-        _pvImage = pgo.AddComponent<RawImage>();
-        HudPlace(_pvImage.rectTransform, 0f, 0f, 284f, 212f);
-        PreviewEnsureSize(284, 212);
-        _capLabel = HudText(stripBg.transform, "", 10, TextAnchor.MiddleLeft, false, TokText2);
-        HudPlace(_capLabel.rectTransform, 12f, 272f, 280f, 20f);
+    /// <summary>Scales a texture down so its longer side is at most cap (0 = no cap).</summary>
+    private static Texture2D CapTexture(Texture2D tex, int cap)
+    {
+        int big = Mathf.Max(tex.width, tex.height);
+        if (cap <= 0 || big <= cap) return tex;
+        int w = Mathf.Max(1, tex.width * cap / big), h = Mathf.Max(1, tex.height * cap / big);
+        var src = tex.GetPixels32();
+        var dst = new Color32[w * h];
+        for (int y = 0; y < h; y++)
+            for (int x = 0; x < w; x++) dst[y * w + x] = src[(y * tex.height / h) * tex.width + x * tex.width / w];
+        var outTex = new Texture2D(w, h, TextureFormat.RGBA32, true);
+        outTex.SetPixels32(dst);
+        Destroy(tex);
+        return outTex;
+    }
 
-        float gridX = TrayH;
-        float gridW = W - TrayH - 240f;
-        var tabNames = new[] { "FACES", "HAIR", "BEARD", "EYES" };
-        var tabCounts = new[] { _optFaces.Count, _optHairs.Count, _optBeards.Count, _optEyes.Count };
-        float tabW = gridW / 4f;
+    /// <summary>Mips and compression for upload; stored in the bake cache when it came from a file.</summary>
+    private static void FinalizeTex(Texture2D t, string path, int cap, bool linear)
+    {
+        t.Apply(true, false);
+        t.Compress(true);
+        if (path != null) Bake.Store(path, cap, t);
+    }
+
+    private void FinalizeHairTex(Texture2D t, float hairAt, string path, int cap, long uid)
+    {
+        BakeHairAlpha(t, hairAt);
+        t.Apply(true, false);
+        if (!HairTuner.SkipCompressFor(uid)) t.Compress(true);
+        HairTuner.NoteAtlas(t);
+        if (path != null) Bake.Store(path, cap, t);
+    }
+
+    /// <summary>Moves a chain-skinned head's four bones onto the rig's chest/neck/head pose.</summary>
+    private static void DriveChain(Head hd)
+    {
+        var src = PoseCache.For(hd.srcFace);
+        if (src == null || hd.bones == null) return;
         for (int i = 0; i < 4; i++)
         {
-            int slot = i;
-            bool on = slot == _activeTab;
-            var tb = HudImage(pt, on ? TokTabActive : TokPanel);
-            HudPlace(tb.rectTransform, gridX + i * tabW, 0f, tabW - 2f, 34f);
-            HudPlace(HudText(tb.transform, tabNames[i] + $"  {tabCounts[i]:00}", 11, TextAnchor.MiddleLeft, on, on ? TokText : TokMuted).rectTransform,
-                     12f, 0f, tabW - 20f, 34f);
-            if (on) HudPlace(HudImage(tb.transform, TokAccent).rectTransform, 0f, 32f, tabW - 2f, 2f);
-            if (!busy) HudClick(tb.rectTransform, () => { _activeTab = slot; _hudDirty = true; });
+            if (hd.bones[i] == null || src[i] == null) continue;
+            hd.bones[i].position = src[i].position;
+            hd.bones[i].rotation = src[i].rotation;
         }
-
-        float gx = gridX, gy = 40f, gh = 208f;
-        BuildGrid(pt, gx, gy, gridW, gh, busy);
-        BuildHairRamp(pt, gridX + 12f, 254f, busy);
-        BuildSkinRamp(pt, gridX + TrayH, 254f, busy);
-        BuildCommit(pt, W - 240f, 0f, 240f, TrayH);
     }
 
-    /// <summary>The option grid for the active tab: thumbnails for faces, "NN NAME"
-    /// captions, an accent edge on the selected cell and ▲▼ row paging.</summary>
-    private void BuildGrid(Transform pt, float gx, float gy, float gw, float gh, bool busy)
+    /// <summary>The rig bones each game face drives its chain from, looked up once per face.</summary>
+    private static class PoseCache
     {
-        int cols = Mathf.Max(2, (int)((gw - ProfileRequestTimeoutSeconds + 8f) / 96f));
-        int rowsVis = Mathf.Max(1, (int)((gh + 8f) / 92f));
-        int count;
-        Func<int, string> cap;
-        List<long> ids = null;
-        switch (_activeTab)
-        {
-            case 0: count = _optFaces.Count; ids = _optFaces; cap = i => i < _capFaces.Count ? _capFaces[i] : ""; break;
-            case 1: count = _optHairs.Count; ids = _optHairs; cap = i => i < _capHairs.Count ? _capHairs[i] : ""; break;
-            case 2: count = _optBeards.Count; cap = i => _optBeards[i] == "" ? "(none)" : _optBeards[i]; break;
-            default: count = _optEyes.Count; cap = i => _optEyes[i] == "" ? "(default)" : _optEyes[i]; break;
-        }
-        int rowsTotal = (count + cols - 1) / cols;
-        int maxRow = Mathf.Max(0, rowsTotal - rowsVis);
-        _tabRow[_activeTab] = Mathf.Clamp(_tabRow[_activeTab], 0, maxRow);
-        int r0 = _tabRow[_activeTab];
+        private static readonly Dictionary<SkinnedMeshRenderer, Transform[]> _byFace = new Dictionary<SkinnedMeshRenderer, Transform[]>();
 
-        for (int i = r0 * cols; i < count && i < (r0 + rowsVis) * cols; i++)
+        public static Transform[] For(SkinnedMeshRenderer face)
         {
-            int ii = i;
-            int rr = i / cols - r0, cc = i % cols;
-            bool sel = i == CurrentIx();
-            var cell = HudImage(pt, TokPanel);
-            HudPlace(cell.rectTransform, gx + cc * 96f, gy + rr * 92f, 88f, 84f);
-            if (_activeTab == 0 && ids != null)
-            {
-                var thumb = DrawerFaceTex(ids[i]);
-                if (thumb != null)
-                {
-                    var tgo = new GameObject("thumb");
-                    tgo.transform.SetParent(cell.transform, false);
-                    var tr = tgo.AddComponent<RawImage>();
-                    tr.texture = thumb;
-                    tr.uvRect = FaceCropUv;
-                    HudPlace(tr.rectTransform, 1f, 1f, 86f, 64f);
-                }
-            }
-            var lbl = HudText(cell.transform, $"{ii + 1:00} {cap(ii)}", 9, TextAnchor.MiddleLeft, false, TokText2);
-            HudPlace(lbl.rectTransform, 4f, 66f, 80f, 16f);
-            var edge = HudImage(cell.transform, sel ? TokAccent : TokCellBorder);
-            HudPlace(edge.rectTransform, 0f, 82f, 88f, 2f);
-            if (!busy) HudClick(cell.rectTransform, () => { SetCurrentIx(ii); DrawerMarkDirty(); });
+            if (face == null) return null;
+            if (_byFace.TryGetValue(face, out var t)) return t;
+            var bs = face.bones;
+            t = bs != null && bs.Length > CHAIN[3] ? new[] { bs[CHAIN[0]], bs[CHAIN[1]], bs[CHAIN[2]], bs[CHAIN[3]] } : null;
+            _byFace[face] = t;
+            return t;
         }
-        if (maxRow > 0)
-        {
-            var up = HudImage(pt, TokInertBtn);
-            HudPlace(up.rectTransform, gx + gw - 40f, gy, 32f, 30f);
-            HudText(up.transform, "▲", 12, TextAnchor.MiddleCenter, false, r0 > 0 ? TokText2 : TokFaint);
-            if (!busy) HudClick(up.rectTransform, () => { _tabRow[_activeTab]--; _hudDirty = true; });
-            var dn = HudImage(pt, TokInertBtn);
-            HudPlace(dn.rectTransform, gx + gw - 40f, gy + 36f, 32f, 30f);
-            HudText(dn.transform, "▼", 12, TextAnchor.MiddleCenter, false, r0 < maxRow ? TokText2 : TokFaint);
-            if (!busy) HudClick(dn.rectTransform, () => { _tabRow[_activeTab]++; _hudDirty = true; });
-        }
+
+        public static void Clear() => _byFace.Clear();
     }
-
-    /// <summary>Colour ramps: up to 6 hair colours and the skin steps, with an accent
-    /// mark under the current choice.</summary>
-    private void BuildHairRamp(Transform pt, float x, float y, bool busy)
-    {
-        HudPlace(HudText(pt, "HAIR", 10, TextAnchor.MiddleLeft, false, TokMuted).rectTransform, x, y, 40f, 24f);
-        for (int i = 0; i < _optColors.Count && i < 6; i++)
-        {
-            int ii = i;
-            var sw = HudImage(pt, _optColors[i]);
-            HudPlace(sw.rectTransform, x + 44f + i * 36f, y + 2f, 30f, 20f);
-            if (i == _ixColor) HudPlace(HudImage(sw.transform, TokAccent).rectTransform, 0f, 18f, 30f, 2f);
-            if (!busy) HudClick(sw.rectTransform, () => { _ixColor = ii; DrawerMarkDirty(); });
-        }
-    }
-
-    private void BuildSkinRamp(Transform pt, float x, float y, bool busy)
-    {
-        HudPlace(HudText(pt, "SKIN", 10, TextAnchor.MiddleLeft, false, TokMuted).rectTransform, x, y, 40f, 24f);
-        for (int i = 0; i < _optSkins.Count; i++)
-        {
-            int ii = i;
-            var sw = HudImage(pt, Hex(SkinRampHex[Mathf.Min(i, SkinRampHex.Length - 1)]));
-            HudPlace(sw.rectTransform, x + 44f + i * 34f, y + 2f, 32f, 20f);
-            if (i == _ixSkin) HudPlace(HudImage(sw.transform, TokAccent).rectTransform, 0f, 18f, 32f, 2f);
-            if (!busy) HudClick(sw.rectTransform, () => { _ixSkin = ii; DrawerMarkDirty(); });
-        }
-    }
-
-    // ── LAYOUT picker ──
-
-    /// <summary>The layout picker: one segment per layout; clicking an inactive one
-    /// switches to it.</summary>
-    private void BuildLayoutPicker(Transform pt, float x, float y, float segW, float segH, int font, bool underline)
-    {
-        string cur = DrawerLayoutName();
-        string[] order = { "tray", "rail", "card", "full" };
-        for (int i = 0; i < order.Length; i++)
-        {
-            string nm = order[i];
-            bool on = nm == cur;
-            var seg = HudImage(pt, on ? TokTabActive : TokPanel);
-            HudPlace(seg.rectTransform, x + i * (segW + 2f), y, segW, segH);
-            HudPlace(HudText(seg.transform, nm.ToUpperInvariant(), font, TextAnchor.MiddleCenter, on, on ? TokText : TokMuted).rectTransform,
-                     0f, 0f, segW, segH);
-            if (underline && on)
-                HudPlace(HudImage(seg.transform, TokAccent).rectTransform, 0f, segH - 2f, segW, 2f);
-            if (!on) HudClick(seg.rectTransform, () => { DrawerSetLayout(nm); });
-        }
-    }
-
-    private void BuildCommit(Transform pt, float x, float y, float w, float h)
-    {
-        _commitBg = HudImage(pt, TokPanel);
-        HudPlace(_commitBg.rectTransform, x, y, w, h);
-        _statusDot = HudImage(_commitBg.transform, TokMuted);
-        HudPlace(_statusDot.rectTransform, 16f, 20f, 8f, 8f);
-        _statusLabel = HudText(_commitBg.transform, "", 11, TextAnchor.MiddleLeft, false, TokMuted);
-        HudPlace(_statusLabel.rectTransform, 34f, 12f, w - 44f, 22f);
-        _statusSub = HudText(_commitBg.transform, "", 10, TextAnchor.MiddleLeft, false, TokFaint);
-        HudPlace(_statusSub.rectTransform, 34f, 36f, w - 44f, 18f);
-
-        // Reset / Apply pair.
-        _resetBg = HudImage(_commitBg.transform, TokInertBtn);
-        _resetRt = _resetBg.rectTransform;
-        HudPlace(_resetRt, 16f, h - 96f, w - 32f, 34f);
-        _resetLabel = HudText(_resetBg.transform, "Reset", 12, TextAnchor.MiddleCenter, true, TokText2);
-        HudClick(_resetRt, DrawerReset);
-        _applyBg = HudImage(_commitBg.transform, TokInertBtn);
-        _applyRt = _applyBg.rectTransform;
-        HudPlace(_applyRt, 16f, h - 54f, w - 32f, 38f);
-        _applyLabel = HudText(_applyBg.transform, "Apply", 12, TextAnchor.MiddleCenter, true, TokFaint);
-        HudClick(_applyRt, DrawerApply);
-    }
-
 }

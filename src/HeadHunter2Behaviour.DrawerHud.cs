@@ -228,7 +228,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             : $"MATCH [{_drawerTargetIx + 1}/{targets.Count}]";
         _targetLabel = HudText(stripBg.transform, who, 11, TextAnchor.MiddleLeft, false, none ? TokPurple : TokText2);
         HudPlace(_targetLabel.rectTransform, 12f, 4f, 200f, 22f);
-        HudPlace(HudText(stripBg.transform, _drawerUid > 0 ? "uid " + _drawerUid : "", 10, TextAnchor.MiddleRight, false, TokFaint).rectTransform, 170f, 4f, MaxPlausibleLoadSeconds, 22f);
+        HudPlace(HudText(stripBg.transform, _drawerUid > 0 ? "uid " + _drawerUid : "", 10, TextAnchor.MiddleRight, false, TokFaint).rectTransform, 170f, 4f, 120f, 22f);
         if (!none && !busy)
         {
             var prev = HudImage(stripBg.transform, TokInertBtn);
@@ -238,10 +238,10 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             HudPlace(next.rectTransform, 44f, 30f, 26f, 22f); HudText(next.transform, ">", 12, TextAnchor.MiddleCenter, true, TokText2);
             HudClick(next.rectTransform, () => { _drawerTargetIx++; DrawerRetarget(); });
         }
-        BuildLayoutPicker(stripBg.transform, none ? 12f : 80f, 30f, TrayY, 22f, 9, true);
+        BuildLayoutPicker(stripBg.transform, none ? 12f : 80f, 30f, 52f, 22f, 9, true);
         if (_drawerReadOnly)
         {
-            HudPlace(HudText(pt, "FACEPACK HEAD — NOT EDITABLE", 11, TextAnchor.MiddleLeft, false, TokMuted).rectTransform, 12f, ProfileRequestTimeoutSeconds, 400f, 22f);
+            HudPlace(HudText(pt, "FACEPACK HEAD — NOT EDITABLE", 11, TextAnchor.MiddleLeft, false, TokMuted).rectTransform, 12f, 60f, 400f, 22f);
             return;
         }
 
@@ -275,7 +275,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
         float gx = gridX, gy = 40f, gh = 208f;
         BuildGrid(pt, gx, gy, gridW, gh, busy);
         BuildHairRamp(pt, gridX + 12f, 254f, busy);
-        BuildSkinRamp(pt, gridX + TrayH, 254f, busy);
+        BuildSkinRamp(pt, gridX + 300f, 254f, busy);
         BuildCommit(pt, W - 240f, 0f, 240f, TrayH);
     }
 
@@ -283,7 +283,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
     /// captions, an accent edge on the selected cell and ▲▼ row paging.</summary>
     private void BuildGrid(Transform pt, float gx, float gy, float gw, float gh, bool busy)
     {
-        int cols = Mathf.Max(2, (int)((gw - ProfileRequestTimeoutSeconds + 8f) / 96f));
+        int cols = Mathf.Max(2, (int)((gw - 60f + 8f) / 96f));
         int rowsVis = Mathf.Max(1, (int)((gh + 8f) / 92f));
         int count;
         Func<int, string> cap;

@@ -59,7 +59,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
 
     // ── profile / roster ──
     private static readonly Regex ProfUidRx = new Regex(@"\bUID:?\s*(\d{5,12})\b", RegexOptions.IgnoreCase);
-    private const float ProfileRequestTimeoutSeconds = 60f, MaxPlausibleLoadSeconds = 120f;
+    private const float ProfileRequestTimeoutSeconds = 60f;
     private float _profNextAt, _rosterNextAt;
     private Dictionary<long, string[]> _profAppearance;
     private bool _rosterDumped, _rosterRunwayLogged;

@@ -13,8 +13,8 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
     // albedo (with baked emission), normal and gloss maps
     private Material LoadV1Material(Head hd, SkinnedMeshRenderer face) {
         try {
-            var baked = BaseHeadMaterial(face);
-            if (baked == null) return null;
+            var faceMat = BaseHeadMaterial(face);
+            if (faceMat == null) return null;
             var lowMem = false; int maxF = 1024;
             try { lowMem = Plugin.LowMemory.Value; maxF = lowMem ? Plugin.MaxFaceSize.Value : 1024; } catch { }
             {
@@ -26,13 +26,13 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                         else { bt = CapTexture(bt, maxF); FinalizeTex(bt, hd.png, maxF, false); } }
                     if (bt != null) {
                         hd.ownedTextures.Add(bt);
-                        try { baked.SetTexture("_BaseMap", bt); } catch { }
-                        try { baked.SetTexture("_MainTex", bt); } catch { }
-                        try { baked.mainTexture = bt; } catch { }
+                        try { faceMat.SetTexture("_BaseMap", bt); } catch { }
+                        try { faceMat.SetTexture("_MainTex", bt); } catch { }
+                        try { faceMat.mainTexture = bt; } catch { }
                         try {
-                            baked.EnableKeyword("_EMISSION");
-                            baked.SetTexture("_EmissionMap", bt);
-                            baked.SetColor("_EmissionColor", new Color(0.55f, 0.55f, 0.55f));
+                            faceMat.EnableKeyword("_EMISSION");
+                            faceMat.SetTexture("_EmissionMap", bt);
+                            faceMat.SetColor("_EmissionColor", new Color(0.55f, 0.55f, 0.55f));
                         } catch { }
                     }
                 }
@@ -44,13 +44,13 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                         else { nt = CapTexture(nt, maxF); FinalizeTex(nt, hd.faceNrmPng, maxF, true); } }
                     if (nt != null) {
                         hd.ownedTextures.Add(nt);
-                        try { baked.SetTexture("_BumpMap", nt); } catch { }
-                        try { baked.SetFloat("_BumpScale", 1f); } catch { }
-                        try { baked.EnableKeyword("_NORMALMAP"); } catch { }
+                        try { faceMat.SetTexture("_BumpMap", nt); } catch { }
+                        try { faceMat.SetFloat("_BumpScale", 1f); } catch { }
+                        try { faceMat.EnableKeyword("_NORMALMAP"); } catch { }
                     }
                 }
-                try { baked.SetFloat("_Smoothness", 0.3f); } catch { }
-                try { baked.SetFloat("_Metallic", 0f); } catch { }
+                try { faceMat.SetFloat("_Smoothness", 0.3f); } catch { }
+                try { faceMat.SetFloat("_Metallic", 0f); } catch { }
                 // scanned smoothness map drives specular
                 if (!lowMem && hd.faceSrmPng != null && File.Exists(hd.faceSrmPng)) {
                     Texture2D st = Bake.TryLoad(hd.faceSrmPng, maxF, true);
@@ -59,26 +59,26 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                         else { st = CapTexture(st, maxF); FinalizeTex(st, hd.faceSrmPng, maxF, true); } }
                     if (st != null) {
                         hd.ownedTextures.Add(st);
-                        try { baked.SetTexture("_MetallicGlossMap", st); } catch { }
-                        try { baked.SetTexture("_MetallicSpecGlossMap", st); } catch { }
-                        try { baked.EnableKeyword("_METALLICSPECGLOSSMAP"); } catch { }
-                        try { baked.SetFloat("_Smoothness", 1f); } catch { }
-                        try { baked.SetFloat("_GlossMapScale", 1f); } catch { }
+                        try { faceMat.SetTexture("_MetallicGlossMap", st); } catch { }
+                        try { faceMat.SetTexture("_MetallicSpecGlossMap", st); } catch { }
+                        try { faceMat.EnableKeyword("_METALLICSPECGLOSSMAP"); } catch { }
+                        try { faceMat.SetFloat("_Smoothness", 1f); } catch { }
+                        try { faceMat.SetFloat("_GlossMapScale", 1f); } catch { }
                     }
                 }
                 // glossy-metal safety (default on)
                 if (Plugin.FaceSafeMaterial == null || Plugin.FaceSafeMaterial.Value) {
-                    try { baked.DisableKeyword("_SMOOTHNESS_TEXTURE_ALBEDO_CHANNEL_A"); } catch { }
-                    try { baked.SetFloat("_WorkflowMode", 1f); } catch { }
-                    try { baked.DisableKeyword("_SPECULAR_SETUP"); } catch { }
-                    try { baked.SetFloat("_Metallic", 0f); } catch { }
+                    try { faceMat.DisableKeyword("_SMOOTHNESS_TEXTURE_ALBEDO_CHANNEL_A"); } catch { }
+                    try { faceMat.SetFloat("_WorkflowMode", 1f); } catch { }
+                    try { faceMat.DisableKeyword("_SPECULAR_SETUP"); } catch { }
+                    try { faceMat.SetFloat("_Metallic", 0f); } catch { }
                     try {
-                        baked.SetFloat("_EnvironmentReflections", 0f);
-                        baked.EnableKeyword("_ENVIRONMENTREFLECTIONS_OFF");
+                        faceMat.SetFloat("_EnvironmentReflections", 0f);
+                        faceMat.EnableKeyword("_ENVIRONMENTREFLECTIONS_OFF");
                     } catch { }
                 }
-                try { baked.SetFloat("_Cull", 0f); } catch { }   // double-sided
-                return baked;
+                try { faceMat.SetFloat("_Cull", 0f); } catch { }   // double-sided
+                return faceMat;
             }
         } catch (Exception e) { Plugin.Log.LogWarning($"[hh2] LoadV1Material uid={hd.uid}: {e.GetType().Name} {e.Message}"); return null; }
     }
@@ -144,7 +144,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
         try {
             var hmat = BaseHeadMaterial(face);
             if (hmat == null) return null;
-            bool swel = false;
+            bool tiled = false;
             {
                 if (hd.hairPng != null && File.Exists(hd.hairPng)) {
                     // per-hair skip-compress decodes the PNG directly
@@ -156,8 +156,8 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                     if (bt != null) {
                         // only CARD textures (short side <512) get repeat tiling;
                         // full-size hair bakes stay as exported
-                        swel = Mathf.Min(bt.width, bt.height) < 512;
-                        if (swel) {
+                        tiled = Mathf.Min(bt.width, bt.height) < 512;
+                        if (tiled) {
                             bt.wrapMode = TextureWrapMode.Repeat;
                             var ts = new Vector2(hd.hairTile, hd.hairTile);
                             try { hmat.SetTextureScale("_BaseMap", ts); } catch { }
@@ -182,7 +182,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                         if (!ImageConversion.LoadImage(nt, File.ReadAllBytes(hd.hairNrmPng))) { try { Destroy(nt); } catch { } nt = null; }
                         else FinalizeTex(nt, hd.hairNrmPng, 0, true); }
                     if (nt != null) {
-                        if (swel) nt.wrapMode = TextureWrapMode.Repeat;
+                        if (tiled) nt.wrapMode = TextureWrapMode.Repeat;
                         hd.ownedTextures.Add(nt);
                         try { hmat.SetTexture("_BumpMap", nt); } catch { }
                         try { hmat.SetTextureScale("_BumpMap", hmat.GetTextureScale("_BaseMap")); } catch { }
@@ -198,15 +198,15 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                     string alt = spec ? hd.hairSrmPng : hd.hairSrmSpecPng;
                     if (alt != null && File.Exists(alt)) { gloss = alt; spec = !spec; }
                 }
-                bool ham = false;
+                bool hasGloss = false;
                 if (gloss != null && File.Exists(gloss)) {
                     Texture2D st = Bake.TryLoad(gloss, maxHi, true);
                     if (st == null) { st = new Texture2D(2, 2, TextureFormat.RGBA32, true, true);
                         if (!ImageConversion.LoadImage(st, File.ReadAllBytes(gloss))) { try { Destroy(st); } catch { } st = null; }
                         else { st = CapTexture(st, maxHi); FinalizeTex(st, gloss, maxHi, true); } }
                     if (st != null) {
-                        ham = true;
-                        if (swel) st.wrapMode = TextureWrapMode.Repeat;
+                        hasGloss = true;
+                        if (tiled) st.wrapMode = TextureWrapMode.Repeat;
                         hd.ownedTextures.Add(st);
                         if (spec) {   // SPECULAR WORKFLOW
                             try { hmat.SetFloat("_WorkflowMode", 0f); } catch { }
@@ -229,7 +229,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                         try { hmat.SetFloat("_GlossMapScale", 1f); } catch { }   // map-driven smoothness
                     }
                 }
-                hd.hairGlossBound = ham;
+                hd.hairGlossBound = hasGloss;
                 hd.hairDetBound = false;
                 if (!lowm && HairTuner.DetailLayer && hd.hairDetPng != null && File.Exists(hd.hairDetPng)) {   // detail layer
                     Texture2D dt = Bake.TryLoad(hd.hairDetPng, maxHi, true);
@@ -258,11 +258,11 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
                 try { hmat.SetFloat("_Surface", 0f); } catch {}
                 try { hmat.SetFloat("_Cull", 0f); } catch {}
                 try {   // gloss map present -> full smoothness scaled by the map
-                    hmat.SetFloat("_Smoothness", ham ? 1f : hd.hairSmooth);
+                    hmat.SetFloat("_Smoothness", hasGloss ? 1f : hd.hairSmooth);
                 } catch {}
                 try { hmat.SetFloat("_Metallic", 0f); } catch {}   // hair isn't metal
                 // specular highlights only with a gloss map, unless the tuner allows them without one
-                bool wantSpecMats = HairTuner.Specular && (ham || !HairTuner.SpecNeedsGloss);
+                bool wantSpecMats = HairTuner.Specular && (hasGloss || !HairTuner.SpecNeedsGloss);
                 try { hmat.SetFloat("_SpecularHighlights", wantSpecMats ? 1f : 0f);
                     if (wantSpecMats) hmat.DisableKeyword("_SPECULARHIGHLIGHTS_OFF");
                     else hmat.EnableKeyword("_SPECULARHIGHLIGHTS_OFF");

@@ -179,15 +179,15 @@ namespace HeadHunter2
 
                 // Prefer the "_hair2" planes when present; otherwise fall back to
                 // the classic "_hair" planes.
-                string v99n = Path.Combine(heads, uid + "_hair2_nrm.png");
-                string v99a = Path.Combine(heads, uid + "_hair2_srm.png");
-                string v99m = Path.Combine(heads, uid + "_hair2_srm_spec.png");
+                string hair2Nrm = Path.Combine(heads, uid + "_hair2_nrm.png");
+                string hair2Srm = Path.Combine(heads, uid + "_hair2_srm.png");
+                string hair2Spec = Path.Combine(heads, uid + "_hair2_srm_spec.png");
                 RegisterHead(uid,
                     face, skin, Path.Combine(heads, uid + ".cfg2"),
                     Path.Combine(heads, uid + "_hair.skin"), Path.Combine(heads, uid + "_hair2.png"),
-                    File.Exists(v99n) ? v99n : Path.Combine(heads, uid + "_hair_nrm.png"),
-                    File.Exists(v99a) ? v99a : Path.Combine(heads, uid + "_hair_srm.png"),
-                    File.Exists(v99m) ? v99m : Path.Combine(heads, uid + "_hair_srm_spec.png"),
+                    File.Exists(hair2Nrm) ? hair2Nrm : Path.Combine(heads, uid + "_hair_nrm.png"),
+                    File.Exists(hair2Srm) ? hair2Srm : Path.Combine(heads, uid + "_hair_srm.png"),
+                    File.Exists(hair2Spec) ? hair2Spec : Path.Combine(heads, uid + "_hair_srm_spec.png"),
                     null);
                 return _registry.ContainsKey(uid);
             }
@@ -243,7 +243,7 @@ namespace HeadHunter2
                 UnityEngine.SkinnedMeshRenderer[] smrs = null;
                 try { smrs = UnityEngine.Object.FindObjectsOfType<UnityEngine.SkinnedMeshRenderer>(); } catch { return; }
                 if (smrs == null) return;
-                int out_ = 0;
+                int dumped = 0;
                 foreach (var smr in smrs)
                 {
                     if (smr == null) continue;
@@ -264,7 +264,7 @@ namespace HeadHunter2
                         try { t = t.parent; } catch { break; }
                         depth++;
                     }
-                    out_++;
+                    dumped++;
                 }
                 try
                 {
@@ -282,7 +282,7 @@ namespace HeadHunter2
                     }
                 }
                 catch { }
-                Plugin.Log.LogInfo($"[hh2/profile-probe] {out_} non-match SMR(s) dumped");
+                Plugin.Log.LogInfo($"[hh2/profile-probe] {dumped} non-match SMR(s) dumped");
             }
             catch (Exception e) { Plugin.Log.LogWarning($"[hh2/profile-probe] {e.GetType().Name} {e.Message}"); }
         }

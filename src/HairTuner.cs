@@ -141,7 +141,7 @@ internal static class HairTuner
     private static Texture2D Solid(Color c)
     {
         Texture2D t = new Texture2D(1, 1, TextureFormat.RGBA32, false);
-        ((Object) t).hideFlags = HideFlags.HideAndDontSave;
+        t.hideFlags = HideFlags.HideAndDontSave;
         t.filterMode = FilterMode.Point;
         t.wrapMode = TextureWrapMode.Clamp;
         t.SetPixels32(new Il2CppStructArray<Color32>(new Color32[] { c }));

@@ -64,7 +64,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                             try { on = bs[i] != null ? bs[i].name : "null"; } catch { }
                             sb.Append($" {i}={on}");
                         }
-                        Plugin.Log.LogInfo((object)sb.ToString());
+                        Plugin.Log.LogInfo(sb.ToString());
                     }
                     if (bn > CHAIN[3])
                     {
@@ -77,7 +77,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                         }
                         hd.boneBound = ok;
                     }
-                    if (!hd.boneBound) Plugin.Log.LogInfo((object)$"[hh2] uid={hd.uid}: bone-bind unavailable (bones={bn}) — pose-texture drive");
+                    if (!hd.boneBound) Plugin.Log.LogInfo($"[hh2] uid={hd.uid}: bone-bind unavailable (bones={bn}) — pose-texture drive");
                 }
                 catch { hd.boneBound = false; }
             }
@@ -156,9 +156,9 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                 }
             }
             if (!hd.hasEyes)
-                Plugin.Log.LogInfo((object)$"[hh2] uid={hd.uid}: no eye sockets in cfg — FM eyes kept");
+                Plugin.Log.LogInfo($"[hh2] uid={hd.uid}: no eye sockets in cfg — FM eyes kept");
             else if (!this.EnsureEyeAsset(face))
-                Plugin.Log.LogWarning((object)$"[hh2] uid={hd.uid}: EYE ASSET FAILED (mesh={_eyeMesh != null}, mat={_eyeMat != null}) — no eyes will show");
+                Plugin.Log.LogWarning($"[hh2] uid={hd.uid}: EYE ASSET FAILED (mesh={_eyeMesh != null}, mat={_eyeMat != null}) — no eyes will show");
             else
                 foreach ((Vector3 local, string side) os in new (Vector3, string)[] {
                     (hd.eyeL, "L"), (hd.eyeR, "R") })
@@ -173,17 +173,17 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                     ego.AddComponent<MeshFilter>().mesh = _eyeMesh;
                     var er = ego.AddComponent<MeshRenderer>();
                     if (_eyeMat != null) er.sharedMaterial = _eyeMat;
-                    Plugin.Log.LogInfo((object)$"[hh2] uid={hd.uid}: eye{side} spawned at local ({lp.x:F4},{lp.y:F4},{lp.z:F4}) world=({ego.transform.position.x:F2},{ego.transform.position.y:F2},{ego.transform.position.z:F2})");
+                    Plugin.Log.LogInfo($"[hh2] uid={hd.uid}: eye{side} spawned at local ({lp.x:F4},{lp.y:F4},{lp.z:F4}) world=({ego.transform.position.x:F2},{ego.transform.position.y:F2},{ego.transform.position.z:F2})");
                 }
             this.HideFmParts(hd, face);
             hd.skinned = true;
             if (!hd.boneBound) HeadHunter2Behaviour.DriveChain(hd);
-            Plugin.Log.LogInfo((object)$"[hh2] {(hd.boneBound ? "BONE-BOUND (set-and-forget)" : "CHAIN-SKINNED")} spawn uid={hd.uid} verts={hd.mesh.vertexCount} bones=4 mat={mtl != null}{(hd.hairSkin != null ? " +hair" : "")}{(hd.hasEyes ? " +eyes" : "")}");
+            Plugin.Log.LogInfo($"[hh2] {(hd.boneBound ? "BONE-BOUND (set-and-forget)" : "CHAIN-SKINNED")} spawn uid={hd.uid} verts={hd.mesh.vertexCount} bones=4 mat={mtl != null}{(hd.hairSkin != null ? " +hair" : "")}{(hd.hasEyes ? " +eyes" : "")}");
         }
         catch (Exception ex)
         {
             TeardownHead(hd);
-            Plugin.Log.LogWarning((object)$"[hh2] SpawnChain uid={hd.uid}: {ex.GetType().Name} {ex.Message}");
+            Plugin.Log.LogWarning($"[hh2] SpawnChain uid={hd.uid}: {ex.GetType().Name} {ex.Message}");
         }
     }
 
@@ -195,7 +195,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             var b = File.ReadAllBytes(path);
             int v = BitConverter.ToInt32(b, 0), t = BitConverter.ToInt32(b, 4);
             int wpv = BitConverter.ToInt32(b, 8), bn = BitConverter.ToInt32(b, 12);
-            if (bn != 4 || wpv != 4) { Plugin.Log.LogWarning((object)$"[hh2] {path}: bad magic/B ({bn}/{wpv})"); return null; }
+            if (bn != 4 || wpv != 4) { Plugin.Log.LogWarning($"[hh2] {path}: bad magic/B ({bn}/{wpv})"); return null; }
             int off = 16;
             int iOff = 16 + v * 64;
             int bmOff = iOff + t * 4;
@@ -235,7 +235,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
         }
         catch (Exception ex)
         {
-            Plugin.Log.LogWarning((object)$"[hh2] BuildChainMesh {path}: {ex.GetType().Name} {ex.Message}");
+            Plugin.Log.LogWarning($"[hh2] BuildChainMesh {path}: {ex.GetType().Name} {ex.Message}");
             return null;
         }
     }

@@ -292,7 +292,7 @@ namespace HeadHunter2
             int count = 0;
             try
             {
-                var te = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)ve).TryCast<UnityEngine.UIElements.TextElement>();
+                var te = ve.TryCast<UnityEngine.UIElements.TextElement>();
                 if (te != null)
                 {
                     string t = null;
@@ -349,8 +349,8 @@ namespace HeadHunter2
                     long uid; try { uid = e.uniqueID; } catch { continue; }
                     int team = -1; try { team = e.teamIndex; } catch { }
                     int shirt = 0; try { shirt = e.shirtNumber; } catch { }
-                    string name = null; try { name = (string)e.shirtName; } catch { }
-                    bool gk = false; try { gk = (bool)e.isWearingGoalKeeperKit; } catch { }
+                    string name = null; try { name = e.shirtName; } catch { }
+                    bool gk = false; try { gk = e.isWearingGoalKeeperKit; } catch { }
                     rows.Add((team, shirt, string.IsNullOrEmpty(name) ? "?" : name, uid, gk));
                 }
                 if (rows.Count == 0) return;

@@ -41,7 +41,7 @@ public sealed class HeadLog : ILogListener, IDisposable
 
             HeadLog l = new HeadLog();
             l._w = new StreamWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite), Encoding.UTF8);
-            l._w .AutoFlush = true;
+            l._w.AutoFlush = true;
             _instance = l;
             l.WriteHeader();
             Logger.Listeners.Add(l);
@@ -111,10 +111,10 @@ public sealed class HeadLog : ILogListener, IDisposable
             if (!Ours(src)) return;
 
             // Info and Debug are skipped unless the verbose setting is on.
-            try { if (Plugin.HeadLogLevel != null && !Plugin.HeadLogLevel.Value && (int)e.Level > 8) return; } catch { }
+            try { if (Plugin.HeadLogLevel != null && !Plugin.HeadLogLevel.Value && e.Level > LogLevel.Message) return; } catch { }
 
             lock (_gate)
-                _w .WriteLine($"{DateTime.Now:HH:mm:ss.fff} [{e.Level}] {e.Data}");
+                _w.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [{e.Level}] {e.Data}");
         }
         catch { }
     }

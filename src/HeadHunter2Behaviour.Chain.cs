@@ -12,9 +12,9 @@ using UnityEngine.SceneManagement;
 namespace HeadHunter2;
 public partial class HeadHunter2Behaviour : MonoBehaviour
 {
-    private void SpawnChain(HeadHunter2Behaviour.Head hd,
-        FM.Match.PlayerVisuals3D pv,
-        UnityEngine.SkinnedMeshRenderer face)
+    private void SpawnChain(Head hd,
+        PlayerVisuals3D pv,
+        SkinnedMeshRenderer face)
     {
         try
         {
@@ -24,7 +24,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             {
                 try
                 {
-                    pv = face.GetComponentInParent<FM.Match.PlayerVisuals3D>();
+                    pv = face.GetComponentInParent<PlayerVisuals3D>();
                     if (pv != null) body = pv.transform;
                 } catch { }
             }
@@ -33,20 +33,20 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             if (hd.mesh == null)
             {
                 Il2CppStructArray<Matrix4x4> bind;
-                hd.mesh = this.BuildChainMesh(hd.skinPath, out bind);
+                hd.mesh = BuildChainMesh(hd.skinPath, out bind);
                 if (hd.mesh == null) return;
                 hd.mesh.bindposes = bind;
             }
             if (hd.mat == null)
             {
-                hd.mat = this.LoadV1Material(hd, face);
-                if (hd.mat != null) this.ApplyMatCfg(hd, hd.mat);
+                hd.mat = LoadV1Material(hd, face);
+                if (hd.mat != null) ApplyMatCfg(hd, hd.mat);
             }
             if (hd.mat == null) return;
             hd.go = new GameObject($"Head22_{hd.uid}");
             try { hd.go.layer = face.gameObject.layer; } catch { }
             hd.go.transform.SetParent(body, false);
-            hd.bones = new UnityEngine.Transform[4];
+            hd.bones = new Transform[4];
             hd.boneBound = false;
             if (Plugin.BoneBind.Value)
             {
@@ -96,13 +96,12 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             smr.bones = bonesArr;
             smr.rootBone = hd.bones[3];
             smr.updateWhenOffscreen = true;
-            var mtl = hd.mat;
-            smr.sharedMaterial = mtl;
+            smr.sharedMaterial = hd.mat;
             hd.smr = smr;
             hd.srcFace = face;
-            if (hd.skullSkin != null && mtl != null)
+            if (hd.skullSkin != null && hd.mat != null)
             {
-                if (hd.skullMesh == null) hd.skullMesh = this.BuildRigidMesh(hd.skullSkin);
+                if (hd.skullMesh == null) hd.skullMesh = BuildRigidMesh(hd.skullSkin);
                 if (hd.skullMesh != null)
                 {
                     var sgo = new GameObject($"HH2Skull_{hd.uid}");
@@ -110,7 +109,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                     sgo.transform.SetParent(hd.bones[3], false);
                     hd.childGos.Add(sgo);
                     sgo.AddComponent<MeshFilter>().mesh = hd.skullMesh;
-                    sgo.AddComponent<MeshRenderer>().sharedMaterial = mtl;
+                    sgo.AddComponent<MeshRenderer>().sharedMaterial = hd.mat;
                 }
             }
             // Hair: its own rigid mesh with a separate hair material.
@@ -118,36 +117,34 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             {
                 if (hd.hairMesh == null)
                 {
-                    hd.hairMesh = this.BuildRigidMesh(hd.hairSkin);
+                    hd.hairMesh = BuildRigidMesh(hd.hairSkin);
                     // Static mesh, so tangents are recalculated once.
                     if (hd.hairMesh != null && HairTuner.Tangents)
                     {
                         try { hd.hairMesh.RecalculateTangents(); } catch { }
                     }
                 }
-                var hmesh = hd.hairMesh;
-                if (hmesh != null)
+                if (hd.hairMesh != null)
                 {
                     var hgo = new GameObject($"HH2Hair_{hd.uid}");
                     try { hgo.layer = face.gameObject.layer; } catch { }
                     hgo.transform.SetParent(hd.bones[3], false);
                     hd.childGos.Add(hgo);
-                    hgo.AddComponent<MeshFilter>().mesh = hmesh;
+                    hgo.AddComponent<MeshFilter>().mesh = hd.hairMesh;
                     var hr = hgo.AddComponent<MeshRenderer>();
-                    if (hd.hairMat == null) hd.hairMat = this.LoadHairMaterial(hd, face);
-                    var hmat = hd.hairMat;
-                    if (hmat != null) hr.sharedMaterial = hmat;
+                    if (hd.hairMat == null) hd.hairMat = LoadHairMaterial(hd, face);
+                    if (hd.hairMat != null) hr.sharedMaterial = hd.hairMat;
                     // Edge pass: a second renderer on the same mesh with an
                     // edge material made from the hair material.
-                    if (hmat != null)
+                    if (hd.hairMat != null)
                     {
                         var e2 = new GameObject($"HH2HairEdge_{hd.uid}");
                         try { e2.layer = face.gameObject.layer; } catch { }
                         e2.transform.SetParent(hd.bones[3], false);
                         hd.childGos.Add(e2);
-                        e2.AddComponent<MeshFilter>().mesh = hmesh;
+                        e2.AddComponent<MeshFilter>().mesh = hd.hairMesh;
                         var er = e2.AddComponent<MeshRenderer>();
-                        if (hd.hairEdgeMat == null) hd.hairEdgeMat = this.MakeHairEdgeMaterial(hmat);
+                        if (hd.hairEdgeMat == null) hd.hairEdgeMat = MakeHairEdgeMaterial(hd.hairMat);
                         if (hd.hairEdgeMat != null) er.sharedMaterial = hd.hairEdgeMat;
                         // Start honoring the tuner's EdgePass switch.
                         try { er.enabled = HairTuner.EdgePass; } catch { }
@@ -157,13 +154,12 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             }
             if (!hd.hasEyes)
                 Plugin.Log.LogInfo($"[hh2] uid={hd.uid}: no eye sockets in cfg — FM eyes kept");
-            else if (!this.EnsureEyeAsset(face))
+            else if (!EnsureEyeAsset(face))
                 Plugin.Log.LogWarning($"[hh2] uid={hd.uid}: EYE ASSET FAILED (mesh={_eyeMesh != null}, mat={_eyeMat != null}) — no eyes will show");
             else
-                foreach ((Vector3 local, string side) os in new (Vector3, string)[] {
+                foreach (var (lp, side) in new[] {
                     (hd.eyeL, "L"), (hd.eyeR, "R") })
                 {
-                    var (lp, side) = os;
                     var ego = new GameObject($"HH2Eye{side}_{hd.uid}");
                     try { ego.layer = face.gameObject.layer; } catch { }
                     ego.transform.SetParent(hd.bones[3], false);
@@ -175,10 +171,10 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
                     if (_eyeMat != null) er.sharedMaterial = _eyeMat;
                     Plugin.Log.LogInfo($"[hh2] uid={hd.uid}: eye{side} spawned at local ({lp.x:F4},{lp.y:F4},{lp.z:F4}) world=({ego.transform.position.x:F2},{ego.transform.position.y:F2},{ego.transform.position.z:F2})");
                 }
-            this.HideFmParts(hd, face);
+            HideFmParts(hd, face);
             hd.skinned = true;
-            if (!hd.boneBound) HeadHunter2Behaviour.DriveChain(hd);
-            Plugin.Log.LogInfo($"[hh2] {(hd.boneBound ? "BONE-BOUND (set-and-forget)" : "CHAIN-SKINNED")} spawn uid={hd.uid} verts={hd.mesh.vertexCount} bones=4 mat={mtl != null}{(hd.hairSkin != null ? " +hair" : "")}{(hd.hasEyes ? " +eyes" : "")}");
+            if (!hd.boneBound) DriveChain(hd);
+            Plugin.Log.LogInfo($"[hh2] {(hd.boneBound ? "BONE-BOUND (set-and-forget)" : "CHAIN-SKINNED")} spawn uid={hd.uid} verts={hd.mesh.vertexCount} bones=4 mat={hd.mat != null}{(hd.hairSkin != null ? " +hair" : "")}{(hd.hasEyes ? " +eyes" : "")}");
         }
         catch (Exception ex)
         {
@@ -187,7 +183,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
         }
     }
 
-    private UnityEngine.Mesh BuildChainMesh(string path, out Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<UnityEngine.Matrix4x4> bind)
+    private Mesh BuildChainMesh(string path, out Il2CppStructArray<Matrix4x4> bind)
     {
         bind = null;
         try
@@ -197,17 +193,17 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             int wpv = BitConverter.ToInt32(b, 8), bn = BitConverter.ToInt32(b, 12);
             if (bn != 4 || wpv != 4) { Plugin.Log.LogWarning($"[hh2] {path}: bad magic/B ({bn}/{wpv})"); return null; }
             int off = 16;
-            int iOff = 16 + v * 64;
+            int iOff = off + v * 64;
             int bmOff = iOff + t * 4;
-            var vr = new UnityEngine.Vector3[v]; var vn = new UnityEngine.Vector3[v];
-            var uv = new UnityEngine.Vector2[v]; var bw = new UnityEngine.BoneWeight[v];
+            var vr = new Vector3[v]; var vn = new Vector3[v];
+            var uv = new Vector2[v]; var bw = new BoneWeight[v];
             for (int i = 0; i < v; i++)
             {
                 int o = off + i * 64;
-                vr[i] = new UnityEngine.Vector3(BitConverter.ToSingle(b, o), BitConverter.ToSingle(b, o + 4), BitConverter.ToSingle(b, o + 8));
-                vn[i] = new UnityEngine.Vector3(BitConverter.ToSingle(b, o + 12), BitConverter.ToSingle(b, o + 16), BitConverter.ToSingle(b, o + 20));
-                uv[i] = new UnityEngine.Vector2(BitConverter.ToSingle(b, o + 24), BitConverter.ToSingle(b, o + 28));
-                var w = new UnityEngine.BoneWeight();
+                vr[i] = new Vector3(BitConverter.ToSingle(b, o), BitConverter.ToSingle(b, o + 4), BitConverter.ToSingle(b, o + 8));
+                vn[i] = new Vector3(BitConverter.ToSingle(b, o + 12), BitConverter.ToSingle(b, o + 16), BitConverter.ToSingle(b, o + 20));
+                uv[i] = new Vector2(BitConverter.ToSingle(b, o + 24), BitConverter.ToSingle(b, o + 28));
+                var w = new BoneWeight();
                 w.boneIndex0 = BitConverter.ToInt32(b, o + 32); w.weight0 = BitConverter.ToSingle(b, o + 48);
                 w.boneIndex1 = BitConverter.ToInt32(b, o + 36); w.weight1 = BitConverter.ToSingle(b, o + 52);
                 w.boneIndex2 = BitConverter.ToInt32(b, o + 40); w.weight2 = BitConverter.ToSingle(b, o + 56);
@@ -220,14 +216,14 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             for (int k = 0; k < bn; k++)
             {
                 int o = bmOff + k * 64;
-                var m = new UnityEngine.Matrix4x4();
+                var m = new Matrix4x4();
                 m.m00 = BitConverter.ToSingle(b, o); m.m01 = BitConverter.ToSingle(b, o + 4); m.m02 = BitConverter.ToSingle(b, o + 8); m.m03 = BitConverter.ToSingle(b, o + 12);
                 m.m10 = BitConverter.ToSingle(b, o + 16); m.m11 = BitConverter.ToSingle(b, o + 20); m.m12 = BitConverter.ToSingle(b, o + 24); m.m13 = BitConverter.ToSingle(b, o + 28);
                 m.m20 = BitConverter.ToSingle(b, o + 32); m.m21 = BitConverter.ToSingle(b, o + 36); m.m22 = BitConverter.ToSingle(b, o + 40); m.m23 = BitConverter.ToSingle(b, o + 44);
                 m.m30 = BitConverter.ToSingle(b, o + 48); m.m31 = BitConverter.ToSingle(b, o + 52); m.m32 = BitConverter.ToSingle(b, o + 56); m.m33 = BitConverter.ToSingle(b, o + 60);
                 bind[k] = m;
             }
-            var mesh = new UnityEngine.Mesh {
+            var mesh = new Mesh {
                 indexFormat = v > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16,
                 vertices = vr, normals = vn, uv = uv, triangles = tris, boneWeights = bw };
             mesh.RecalculateBounds();

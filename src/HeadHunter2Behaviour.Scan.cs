@@ -63,7 +63,7 @@ namespace HeadHunter2
                 {
                     if (spawned >= budget)
                     {
-                        // v2.2.8: spent-budget overflow is steady state, not news — count it only
+                        // spent-budget overflow is steady state, not news — count it only
                         if (_active.FindIndex(h => h.uid == kv.Key) < 0 && _registry.ContainsKey(kv.Key)) _spawnBacklog++;
                         continue;
                     }
@@ -71,7 +71,7 @@ namespace HeadHunter2
                     if (TryAttachOne(kv.Key, pvForUid, kv.Value) == Attach.Spawned) spawned++;
                 }
 
-                // v1.2.3: budgeted spawning — log only when there IS a backlog,
+                // budgeted spawning — log only when there IS a backlog,
                 // so a normal startup (where every head spawns) stays silent
                 if (_spawnBacklog > 0)
                     Plugin.Log.LogInfo($"[hh2/scan] spawn budget {budget}/tick spent — {_spawnBacklog} head(s) deferred to next tick");

@@ -225,13 +225,13 @@ namespace HeadHunter2
                       .Append(" panel=").Append(ap).Append(" rootKids=").Append(rk).Append(" ===\n");
                     if (root != null) total += WalkText(root, sb, 0);
                 }
-                string path = System.IO.Path.Combine(BepInEx.Paths.GameRootPath, "hh2_uidump.txt");
-                try { System.IO.File.WriteAllText(path, sb.ToString()); }
-                catch (System.Exception we) { Plugin.Log.LogWarning("[hh2] uidump write: " + we.Message); }
+                string path = Path.Combine(BepInEx.Paths.GameRootPath, "hh2_uidump.txt");
+                try { File.WriteAllText(path, sb.ToString()); }
+                catch (Exception we) { Plugin.Log.LogWarning("[hh2] uidump write: " + we.Message); }
                 Plugin.Log.LogInfo("[hh2] ===== UI TEXT DUMP: " + total.ToString() + " text nodes across " + docs.Length.ToString() + " document(s) -> " + path + " =====");
                 DumpProfileMeshes();
             }
-            catch (System.Exception e) { Plugin.Log.LogWarning("[hh2] uidump: " + e.GetType().Name + " " + e.Message); }
+            catch (Exception e) { Plugin.Log.LogWarning("[hh2] uidump: " + e.GetType().Name + " " + e.Message); }
         }
         // Bounded mesh probe: logs every SkinnedMeshRenderer outside a match rig
         // with up to six parents and their components, then any PlayerVisuals3D

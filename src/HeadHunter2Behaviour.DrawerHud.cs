@@ -200,7 +200,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             for (int i = t.childCount - 1; i >= 0; i--) Destroy(t.GetChild(i).gameObject);
             _hudClicks.RemoveAll(c => c.Item1 != _chipRt); // drop the tray's, keep the chip's
             float W = 0f;
-            try { var r = _hudTray.GetComponent<RectTransform>().rect; W = r.width; } catch { }
+            try { W = _hudTray.GetComponent<RectTransform>().rect.width; } catch { }
             if (W < 100f) W = 1872f;
             bool busy = _phase == 2;
             string layout = DrawerLayoutName();
@@ -272,8 +272,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour
             if (!busy) HudClick(tb.rectTransform, () => { _activeTab = slot; _hudDirty = true; });
         }
 
-        float gx = gridX, gy = 40f, gh = 208f;
-        BuildGrid(pt, gx, gy, gridW, gh, busy);
+        BuildGrid(pt, gridX, 40f, gridW, 208f, busy);
         BuildHairRamp(pt, gridX + 12f, 254f, busy);
         BuildSkinRamp(pt, gridX + 300f, 254f, busy);
         BuildCommit(pt, W - 240f, 0f, 240f, TrayH);

@@ -119,7 +119,7 @@ public partial class HeadHunter2Behaviour : MonoBehaviour {
         try {
             var bytes = File.ReadAllBytes(path);
             int vc = BitConverter.ToInt32(bytes, 0), ic = BitConverter.ToInt32(bytes, 4);
-            int vbase = 12, ibase = 12 + vc * 32;
+            int vbase = 12, ibase = vbase + vc * 32;
             if (vc <= 0 || ic <= 0 || bytes.Length < ibase + ic * 4L) return null;
             var verts = new Il2CppStructArray<Vector3>(vc);
             var norms = new Il2CppStructArray<Vector3>(vc);
